@@ -81,8 +81,7 @@ static class EpicLootPatches
                 hasPosition ? Begin : BeginNoPosition,
                 null,
                 null,
-                End,
-                null);
+                End);
         }
 
         harmony.Patch(filter, null, new HarmonyMethod(typeof(EpicLootPatches), nameof(FilterGatedItem)));

@@ -262,6 +262,37 @@ namespace Pelsavex.EpicLootAdjustments
         }
 
         /// <summary>
+        /// True when an Epic Loot loot table's name holds a zone name from ZoneTiers, compared
+        /// ignoring case, spaces, '_' and '-'; biome is the zone as ZoneTiers writes it. For
+        /// example, "swamp_chest" gives Swamp and tier 3.
+        /// </summary>
+        public static bool TryGetEpicLootTableZone(string tableName, out string biome, out int tier)
+        {
+            biome = null;
+            tier = 0;
+            string name = Squash(tableName);
+            if (name.Length == 0)
+            {
+                return false;
+            }
+            foreach (KeyValuePair<string, int> entry in ZoneTiers)
+            {
+                // The longest match wins, so a name holding "blackforest" is not read as a shorter zone.
+                if (name.Contains(Squash(entry.Key)) && (biome == null || entry.Key.Length > biome.Length))
+                {
+                    biome = entry.Key;
+                    tier = entry.Value;
+                }
+            }
+            return biome != null;
+        }
+
+        private static string Squash(string name)
+        {
+            return string.IsNullOrEmpty(name) ? "" : name.Replace(" ", "").Replace("_", "").Replace("-", "").ToLowerInvariant();
+        }
+
+        /// <summary>
         /// Matching is ordinal, which is why both _calf and _Calf are listed. The first suffix in
         /// array order that ends the name is the one removed.
         /// </summary>
