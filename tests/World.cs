@@ -39,9 +39,9 @@ public static class World
 
         var cllc = (BaseUnityPlugin)Activator.CreateInstance(Assembly.Load("Mods").GetType("CreatureLevelControl.CreatureLevelControl"));
         cllc.GetType().GetMethod("Awake").Invoke(cllc, null);
-        Plugin = new GameObject("EpicLootAdjustments").AddComponent<Plugin>();
-        Plugin.Awake();
-        typeof(Plugin).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null);
+        var plugin = new GameObject("EpicLootAdjustments").AddComponent<Plugin>();
+        plugin.Awake();
+        typeof(Plugin).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
 
         ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         Db = new GameObject("_GameMain").AddComponent<ObjectDB>();
@@ -57,12 +57,10 @@ public static class World
         Db.Awake();
     }
 
-    public static Plugin Plugin { get; }
-
     /// <summary>Touches the static constructor, so the host has started.</summary>
     public static void Start() { }
 
-    public static GameObject Item(string name, ItemDrop.ItemData.ItemType type, params string[] materials)
+    private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, params string[] materials)
     {
         var prefab = new GameObject(name);
         var drop = prefab.AddComponent<ItemDrop>();
