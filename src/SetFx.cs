@@ -206,7 +206,8 @@ namespace Pelsavex.EpicLootAdjustments
                 for (int i = 0; i < SourceBuffer.Count; i++)
                 {
                     AudioSource source = SourceBuffer[i];
-                    if (source == null) { continue; }
+                    // A source on a ZSFX's own object was already tuned by TuneAudio above.
+                    if (source == null || source.GetComponent<ZSFX>() != null) { continue; }
                     if (scaleAudio) { source.volume *= volume; }
                     if (clampDistance) { ClampAudioSourceDistance(source, maxAudible); }
                 }

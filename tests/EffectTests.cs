@@ -44,6 +44,7 @@ public class EffectTests
         var far = new GameObject("sfx_bulwark").AddComponent<ZSFX>();
         far.transform.position = new Vector3(100f, 0f, 0f);
         var near = new GameObject("sfx_bulwark").AddComponent<ZSFX>();
+        var nearSource = near.gameObject.AddComponent<AudioSource>();
         far.Play();
         near.Play();
         Player.m_localPlayer = null;
@@ -51,6 +52,7 @@ public class EffectTests
         Assert.Equal(0, far.m_playCount);
         Assert.Equal(1, near.m_playCount);
         Assert.Equal(0.35f, near.m_maxVol, 3);
+        Assert.Equal(0.35f, nearSource.volume, 3);
     }
 
     [Fact]
