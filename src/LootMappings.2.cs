@@ -242,6 +242,10 @@ namespace Pelsavex.EpicLootAdjustments
             int result = 0;
 
             int exactTier;
+            // A mapped creature or its trophy keeps its zone's tier, whatever its name holds.
+            string creature = prefabName.StartsWith("Trophy", StringComparison.Ordinal) ? prefabName.Substring(6) : prefabName;
+            if (CreatureZones.ContainsKey(creature) && Materials.TryGetValue(prefabName, out exactTier))
+                return exactTier;
             if (Materials.TryGetValue(prefabName, out exactTier) && exactTier > result)
                 result = exactTier;
 

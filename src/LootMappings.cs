@@ -4,7 +4,7 @@
  * creature's zone tier into Materials under both the creature name and its Trophy name.
  * TryGetCreature cleans a name and resolves its creature, zone and tier, falling back to the base
  * name once a spawn suffix is removed. MaterialTier takes the best of the shard-stone rarity,
- * exact, segment and token scores. Clean and MaterialTier share size-capped caches, and the
+ * exact, segment and token scores, but a mapped creature or trophy keeps its zone tier. Clean and MaterialTier share size-capped caches, and the
  * Fallback methods return fixed name lists per tier.
  */
 using System.Collections.Generic;
@@ -195,7 +195,7 @@ namespace Pelsavex.EpicLootAdjustments
 
             AddTokens(AshlandsTier, "Flametal");
             // Gold as a fragment gives tier 8 to every name that contains it anywhere, whatever
-            // its other segments score.
+            // its other segments score, except a mapped creature or its trophy.
             AddTokens(DeepNorthTier, "Gold");
 
             // This runs last because it reads the CreatureZones map built above, so its creature
@@ -447,6 +447,13 @@ namespace Pelsavex.EpicLootAdjustments
             // and the Silver token.
             int best = 0;
             int exact;
+            // A mapped creature or its trophy keeps its zone's tier, so the Gold token does not
+            // raise TrophyGoldenEikthyr above Meadows.
+            string creature = prefabName.StartsWith("Trophy", System.StringComparison.Ordinal) ? prefabName.Substring(6) : prefabName;
+            if (CreatureZones.ContainsKey(creature) && Materials.TryGetValue(prefabName, out exact))
+            {
+                return exact;
+            }
             if (Materials.TryGetValue(prefabName, out exact) && exact > best)
             {
                 best = exact;

@@ -17,13 +17,18 @@ public class CreatureDropTests
         bow.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
         copy.m_items.Add(bow.gameObject);
         copy.m_recipes.Add(new Recipe { m_item = bow, m_resources = new[] { new Piece.Requirement { m_resItem = World.Items["BlackMetal"].GetComponent<ItemDrop>() } } });
+        var trophy = new UnityEngine.GameObject("TrophyGoldenEikthyr").AddComponent<ItemDrop>();
+        copy.m_items.Add(trophy.gameObject);
         int mark = World.LogMark;
 
         World.Db.CopyOtherDB(copy);
 
         Assert.Contains($"Indexed {World.Db.m_items.Count} items from {World.Db.m_recipes.Count} recipes", World.LogSince(mark));
         Assert.Equal(LootMappings.PlainsTier, ItemTierIndex.ItemTier("BowFineWood"));
+        // A golden Meadows boss's trophy keeps its zone's tier; Gold in its name does not raise it.
+        Assert.Equal(LootMappings.MeadowsTier, ItemTierIndex.ItemTier("TrophyGoldenEikthyr"));
         World.Db.m_items.Remove(bow.gameObject);
+        World.Db.m_items.Remove(trophy.gameObject);
         World.Db.m_recipes.RemoveAt(World.Db.m_recipes.Count - 1);
         World.Db.Awake();
     }
