@@ -413,14 +413,14 @@ namespace Pelsavex.EpicLootAdjustments
 
         /// <summary>
         /// Example: with a quiver whose m_name equals sharedName, a stack of 1, and no copy in the
-        /// inventory, this returns 1; a name mismatch, no quiver, or a quiver already in the
-        /// inventory returns 0.
+        /// inventory, this returns 1; a disabled setting, a name mismatch, no quiver, or a quiver
+        /// already in the inventory returns 0.
         /// </summary>
         private static int CountProviderItem(string sharedName)
         {
             Player player = Player.m_localPlayer;
             ItemDrop.ItemData quiver = ReadQuiver(player);
-            if (quiver?.m_shared == null || quiver.m_shared.m_name != sharedName)
+            if (!Enabled() || quiver?.m_shared == null || quiver.m_shared.m_name != sharedName)
             {
                 return 0;
             }
@@ -687,8 +687,9 @@ namespace Pelsavex.EpicLootAdjustments
         /// </summary>
         private static void PersistQuiverMagic(Player player)
         {
-            // Copies the JSON only when it names at least one effect, so an unenchanted or freshly
-            // reset quiver never overwrites a previously saved entry.
+            // A quiver without EpicLoot data, such as one just reloaded, never overwrites the saved
+            // entry; no quiver, or one whose enchants were removed, replaces it, so neither another
+            // quiver nor the disenchanted one gets the old enchants back.
             if (!Enabled() || player == null)
             {
                 return;
@@ -697,8 +698,8 @@ namespace Pelsavex.EpicLootAdjustments
             // Slot lookup first; the equipped-items scan covers a quiver the slot lookups could
             // not find.
             ItemDrop.ItemData quiver = ReadQuiver(player) ?? FindEquippedQuiver(player);
-            string json = ReadMagicJson(quiver);
-            if (string.IsNullOrEmpty(json) || !HasEffectList(json))
+            string json = ReadMagicJson(quiver) ?? "";
+            if (quiver != null && json.Length == 0)
             {
                 return;
             }
@@ -711,7 +712,7 @@ namespace Pelsavex.EpicLootAdjustments
             }
 
             // Skips Set when the stored string already matches; absent keys read as an empty
-            // string, which never equals a non-empty JSON.
+            // string, which is what no quiver writes.
             string previous = zdo.GetString(MagicZdoKey, "");
             if (previous == json)
             {

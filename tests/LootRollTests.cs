@@ -93,6 +93,17 @@ public class LootRollTests
         Common.CustomSlotCreator.customSlotItemData[player]["quiver"] = reloaded;
         BetterArchery.Patches.InventoryLoadPostfix();
         Assert.True(ItemDataExtensions.IsMagic(reloaded));
+
+        // Another quiver put on in its place gets none of those enchants, and enchants taken off stay off.
+        BetterArchery.Patches.UnequipItemPostfix(player, reloaded);
+        var plain = Quiver();
+        BetterArchery.Patches.EquipItemPostfix(player, plain);
+        Assert.False(ItemDataExtensions.IsMagic(plain));
+        BetterArchery.Patches.UnequipItemPostfix(player, plain);
+        BetterArchery.Patches.EquipItemPostfix(player, reloaded);
+        API.Enchant(reloaded, "{\"Effects\":[]}");
+        BetterArchery.Patches.InventoryLoadPostfix();
+        Assert.False(ItemDataExtensions.IsMagic(reloaded));
         Player.m_localPlayer = null;
     }
 }
