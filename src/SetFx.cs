@@ -4,7 +4,7 @@
  * and lights, following five config entries bound in Bind. TryPatch attaches postfixes to the
  * add-on's asset loading and nova-template builders, so prefabs are tuned once they exist. The
  * patches in SetFxPatches send runtime instances and sounds through Apply and ResolveAndApply.
- * Every path ends in Apply, which records each root's instance ID so it is tuned only once. All
+ * Every path ends in Apply, which records each root so it is tuned only once. All
  * methods share static caches and reusable component lists, so they assume single-threaded use.
  */
 using System;
@@ -21,10 +21,10 @@ namespace Pelsavex.EpicLootAdjustments
     public static class SetFx
     {
         /// <summary>
-        /// Instance IDs of roots Apply has already tuned. At TouchedCap the whole set is cleared,
-        /// so a root seen again after that counts as new.
+        /// Roots Apply has already tuned. At TouchedCap the destroyed ones are dropped, so a live
+        /// root is never counted as new again.
         /// </summary>
-        private static readonly HashSet<int> Touched = new HashSet<int>();
+        private static readonly HashSet<GameObject> Touched = new HashSet<GameObject>();
         private const int TouchedCap = 8192;
         /// <summary>
         /// Maps a ZSFX instance ID to the set-effect ancestor found for it, so later plays skip the
@@ -45,7 +45,8 @@ namespace Pelsavex.EpicLootAdjustments
         /// </summary>
         private static readonly Dictionary<string, bool> NameMatches = new Dictionary<string, bool>(StringComparer.Ordinal);
         /// <summary>
-        /// Checked case-insensitively ahead of the hint list in IsSetEffect.
+        /// Cleaned names of prefabs whose audio Apply scaled. Checked case-insensitively ahead of
+        /// the hint list in IsSetEffect, and runtime clones by these names are not scaled again.
         /// </summary>
         private static readonly HashSet<string> AssetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private const int NameCacheCap = 2048;
@@ -185,13 +186,14 @@ namespace Pelsavex.EpicLootAdjustments
             bool disableSmoke = DisableSmoke != null && DisableSmoke.Value;
             bool reduce = ReduceParticles != null && ReduceParticles.Value;
             // At a volume of exactly 1 scaling is skipped, since multiplying by 1 would change
-            // nothing.
-            bool scaleAudio = volume < 1f;
+            // nothing, and so is a clone of a prefab already scaled here, which copied its volume.
+            bool scaleAudio = volume < 1f && (isPrefab || !AssetNames.Contains(LootMappings.Clean(root.name)));
             float maxAudible = MaxAudibleDistance != null ? MaxAudibleDistance.Value : 24f;
             bool clampDistance = maxAudible > 0f;
             // Marking happens before the nothing-to-do check, so a root seen while every option is
             // off stays marked and is not revisited if options are turned on later.
-            if (!MarkTouched(root.GetInstanceID())) { return; }
+            if (!MarkTouched(root)) { return; }
+            if (isPrefab && scaleAudio) { AssetNames.Add(LootMappings.Clean(root.name)); }
             if (!scaleAudio && !disableVisuals && !disableSmoke && !reduce && !clampDistance) { return; }
 
             if (scaleAudio || clampDistance)
@@ -236,14 +238,14 @@ namespace Pelsavex.EpicLootAdjustments
         }
 
         /// <summary>
-        /// Returns true only the first time an ID is seen; at the cap the set is emptied before
-        /// adding, so previously tuned roots count as new again.
+        /// Returns true only the first time a root is seen; at the cap destroyed roots are dropped
+        /// before adding, so live ones already tuned are never tuned again.
         /// </summary>
-        private static bool MarkTouched(int id)
+        private static bool MarkTouched(GameObject root)
         {
-            if (Touched.Contains(id)) { return false; }
-            if (Touched.Count >= TouchedCap) { Touched.Clear(); }
-            Touched.Add(id);
+            if (Touched.Contains(root)) { return false; }
+            if (Touched.Count >= TouchedCap) { Touched.RemoveWhere(touched => touched == null); }
+            Touched.Add(root);
             return true;
         }
 

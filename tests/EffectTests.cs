@@ -31,6 +31,7 @@ public class EffectTests
         World.With(SetFx.DisableVisuals, true, () =>
         {
             var made = new EffectList { m_effectPrefabs = new[] { fx } }.Create(Vector3.zero)[0];
+            Assert.Equal(0.35f, made.GetComponent<AudioSource>().volume, 3);
             Assert.False(made.transform.Find("Sparks").gameObject.activeSelf);
             Assert.False(made.transform.Find("Sparks").GetComponent<Light>().enabled);
             Assert.False(made.transform.Find("Sparks").GetComponent<TrailRenderer>().enabled);
