@@ -75,7 +75,7 @@ static class EpicLootPatches
                 if (parameters[i].Name == "dropPoint" && parameters[i].ParameterType == typeof(UnityEngine.Vector3)) hasPosition = true;
             }
             // End is passed as a finalizer, so the depth counter is decremented even when a roll
-            // throws; a finalizer returning null suppresses that exception.
+            // throws; it returns the roll's exception, so the caller still sees it.
             if (hasCreature) harmony.Patch(
                 method,
                 hasPosition ? Begin : BeginNoPosition,
@@ -122,14 +122,14 @@ static class EpicLootPatches
         DropScope.Resolve(objectName, UnityEngine.Vector3.zero, out _creature, out _zone, out _maxTier);
     }
 
-    public static Exception EndDrop()
+    public static Exception EndDrop(Exception __exception)
     {
         // Setting 0 also pulls the counter back if it dropped below zero; clearing _creature turns
         // FilterGatedItem off outside a roll.
-        if (--_rollDepth > 0) return null;
+        if (--_rollDepth > 0) return __exception;
         _rollDepth = 0;
         _creature = null;
-        return null;
+        return __exception;
     }
 
     /// <summary>

@@ -162,10 +162,10 @@ namespace Pelsavex.EpicLootAdjustments
                 _creature = null;
         }
 
-        public static System.Exception EndDrop()
+        public static System.Exception EndDrop(System.Exception __exception)
         {
             _creature = null;
-            return null;
+            return __exception;
         }
 
         public static void FilterGatedItem(ref string __result)

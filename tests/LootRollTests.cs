@@ -22,6 +22,9 @@ public class LootRollTests
         Assert.Equal(new[] { "Club" }, LootRoller.RollLootTableInternal(new List<string> { "MaceIron", "Club" }, "Neck"));
         Assert.Equal(new[] { "Club" }, LootRoller.Spawned);
 
+        // A roll that fails still fails for its caller.
+        Assert.Throws<System.NullReferenceException>(() => LootRoller.RollLootTableInternal(null, "Neck"));
+
         // Outside a roll nothing is gated, and a Swamp table keeps Swamp gear.
         Assert.Equal("SwordSilver", EpicLoot.GatedItemType.GatedItemTypeHelper.GetGatedItemNameFromItemOrType("SwordSilver", EpicLoot.GatedItemType.GatedItemTypeMode.Unlimited));
         Assert.Equal(new[] { "MaceIron" }, LootRoller.RollLootTableInternal(new List<string> { "MaceIron" }, "TreasureChest_swamp", World.Spot(Heightmap.Biome.Meadows)));
