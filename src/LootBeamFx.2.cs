@@ -2,7 +2,7 @@
  * Shrinks and dims the EpicLoot drop-beam objects, once per beam instance. Bind creates the on/off
  * setting. TryPatch looks up the LootBeam type by name, along with its Update method and its _beam
  * field, and attaches AfterUpdate as a Harmony postfix; if the type is not loaded, nothing is
- * patched. Each postfix call reads the beam GameObject, skips it if its instance id is already in
+ * patched. Each postfix call reads the beam GameObject, skips it if it is already in
  * Touched, and otherwise hands it to Trim. Trim scales the transform and caps every particle
  * system and light beneath it. Every call shares the static buffers and the Touched set.
  */
@@ -30,11 +30,10 @@ namespace Pelsavex.EpicLootAdjustments
         private static readonly List<Light> LightBuffer = new List<Light>();
 
         /// <summary>
-        /// Holds the instance ids of beam objects already trimmed, so each object is scaled and
-        /// dimmed once rather than on every Update. The set is cleared in full once it holds
-        /// TouchedCap ids, and the ids from before the clear are then no longer remembered.
+        /// Holds the beam objects already trimmed, so each object is scaled and dimmed once rather
+        /// than on every Update. Once it holds TouchedCap beams the destroyed ones are dropped.
         /// </summary>
-        private static readonly HashSet<int> Touched = new HashSet<int>();
+        private static readonly HashSet<GameObject> Touched = new HashSet<GameObject>();
         private const int TouchedCap = 4096;
 
         /// <summary>
@@ -81,7 +80,7 @@ namespace Pelsavex.EpicLootAdjustments
         }
 
         // LootBeam._beam is the beam GameObject. Each new instance is trimmed
-        // once, tracked by its instance id.
+        // once, tracked in Touched.
         public static void AfterUpdate(object __instance)
         {
             if (ReduceBeams == null || !ReduceBeams.Value || __instance == null || BeamField == null)
@@ -95,16 +94,15 @@ namespace Pelsavex.EpicLootAdjustments
             {
                 return;
             }
-            int id = beam.GetInstanceID();
-            if (Touched.Contains(id))
+            if (Touched.Contains(beam))
             {
                 return;
             }
             if (Touched.Count >= TouchedCap)
             {
-                Touched.Clear();
+                Touched.RemoveWhere(touched => touched == null);
             }
-            Touched.Add(id);
+            Touched.Add(beam);
             Trim(beam);
         }
 

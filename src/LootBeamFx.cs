@@ -2,7 +2,7 @@
  * Shrinks loot-drop beam objects from another mod, located by reflection, when ReduceBeams is on.
  * TryPatch finds the beam type and its beam field, then prefers a postfix on the manager's Show
  * method and falls back to one on the beam's own Update. Both postfixes pass the beam owner to
- * TryTrimDrop, which trims each beam GameObject once per instance ID. Bind must run before the
+ * TryTrimDrop, which trims each beam GameObject once. Bind must run before the
  * config can enable trimming.
  */
 using System;
@@ -24,10 +24,10 @@ public static class LootBeamFx
     private static readonly List<ParticleSystem> ParticleBuffer = new List<ParticleSystem>();
     private static readonly List<Light> LightBuffer = new List<Light>();
     /// <summary>
-    /// Instance IDs of beams already trimmed, so repeated Show or per-frame Update calls do not
-    /// shrink the same object again.
+    /// Beams already trimmed, so repeated Show or per-frame Update calls do not shrink the same
+    /// object again.
     /// </summary>
-    private static readonly HashSet<int> Touched = new HashSet<int>();
+    private static readonly HashSet<GameObject> Touched = new HashSet<GameObject>();
     private const int TouchedCap = 4096;
 
     private static FieldInfo BeamField;
@@ -104,14 +104,14 @@ public static class LootBeamFx
         if (go == null)
             return;
 
-        var id = go.GetInstanceID();
-        if (Touched.Contains(id))
+        if (Touched.Contains(go))
             return;
 
-        // At the cap the whole set is cleared to bound its size.
+        // At the cap destroyed beams are dropped to bound its size; live or pooled ones stay, so
+        // none is trimmed twice.
         if (Touched.Count >= TouchedCap)
-            Touched.Clear();
-        Touched.Add(id);
+            Touched.RemoveWhere(touched => touched == null);
+        Touched.Add(go);
 
         Trim(go);
     }
