@@ -4,7 +4,8 @@
  * creature's zone tier into Materials under both the creature name and its Trophy name.
  * TryGetCreature cleans a name and resolves its creature, zone and tier, falling back to the base
  * name once a spawn suffix is removed. MaterialTier takes the best of the shard-stone rarity,
- * exact, segment and token scores, but a mapped creature or trophy keeps its zone tier. Clean and MaterialTier share size-capped caches, and the
+ * exact, segment and token scores, but a mapped creature or trophy keeps its zone tier. Clean
+ * and MaterialTier share size-capped caches, and the
  * Fallback methods return fixed name lists per tier.
  */
 using System.Collections.Generic;
