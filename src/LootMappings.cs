@@ -41,7 +41,7 @@ namespace Pelsavex.EpicLootAdjustments
             { "Black Forest", BlackForestTier },
             { "Swamp", SwampTier },
             { "Mountain", MountainTier },
-            { "Ocean", 4 },
+            { "Ocean", MountainTier },
             { "Plains", PlainsTier },
             { "Mistlands", MistlandsTier },
             { "Ashlands", AshlandsTier },
@@ -177,7 +177,7 @@ namespace Pelsavex.EpicLootAdjustments
                 "KrakenLD", "ML_DeepSeaMolluscan", "ML_JellyFish0", "Seal", "Serpent");
 
             // Name fragments matched inside longer prefab names.
-            AddTokens(8, "DeepNorth", "Frostwood", "FrostCore", "NornThread");
+            AddTokens(DeepNorthTier, "DeepNorth", "Frostwood", "FrostCore", "NornThread");
             // The order of the AddTokens calls does not change any result, because TokenTier keeps
             // the highest tier among all matching fragments.
             AddTokens(AshlandsTier, "Flametal", "Blackwood", "CharredBone", "MoltenCore", "Asksvin", "Grausten", "Dyrnwyn", "Niedhogg", "Berzerkr");

@@ -107,21 +107,21 @@ namespace Pelsavex.EpicLootAdjustments
         // Jackpot item tier -> the world-global boss key that gates it.
         private static readonly Dictionary<int, string> TierBossKeys = new Dictionary<int, string>
         {
-            { 1, "defeated_eikthyr" },
-            { 2, "defeated_gdking" },
-            { 3, "defeated_bonemass" },
-            { 4, "defeated_dragon" },
-            { 5, "defeated_goblinking" },
-            { 6, "defeated_queen" },
-            { 7, "defeated_fader" },
-            { 8, "defeated_frozenking" }
+            { LootMappings.MeadowsTier, "defeated_eikthyr" },
+            { LootMappings.BlackForestTier, "defeated_gdking" },
+            { LootMappings.SwampTier, "defeated_bonemass" },
+            { LootMappings.MountainTier, "defeated_dragon" },
+            { LootMappings.PlainsTier, "defeated_goblinking" },
+            { LootMappings.MistlandsTier, "defeated_queen" },
+            { LootMappings.AshlandsTier, "defeated_fader" },
+            { LootMappings.DeepNorthTier, "defeated_frozenking" }
         };
 
         private static bool BossDefeated(int itemTier)
         {
             // Items at tier 1 or below need no boss. Tiers 2 to 8 map to a key below, and any
             // other tier is refused.
-            if (itemTier <= 1)
+            if (itemTier <= LootMappings.MeadowsTier)
             {
                 return true;
             }

@@ -29,10 +29,10 @@ internal static class PersonalZoneCap
             "Apply the personal cap to drops in Deep North.");
         RequiredKey = config.Bind("Personal Zone Cap", "Required unique key", "defeated_queen",
             "Personal Player.HaveUniqueKey. Vanilla Queen is defeated_queen.");
-        CapTier = config.Bind("Personal Zone Cap", "Cap tier", 5,
+        CapTier = config.Bind("Personal Zone Cap", "Cap tier", LootMappings.PlainsTier,
             new ConfigDescription(
                 "Max gear biome tier while gated. 5 is Plains (pre-Mistlands). Meadows=1 … Deep North=8.",
-                new AcceptableValueRange<int>(1, 8)));
+                new AcceptableValueRange<int>(LootMappings.MeadowsTier, LootMappings.DeepNorthTier)));
     }
 
     public static int Clamp(int maxTier, Vector3 position, Player player)
@@ -56,7 +56,7 @@ internal static class PersonalZoneCap
         // Example: maxTier 7 in Ashlands, player without the key, cap 5: 7 is above 5, so 5 is
         // returned; maxTier 3 stays 3. A stored cap below 1 falls back to 5.
         var cap = CapTier.Value;
-        if (cap < 1) cap = 5;
+        if (cap < LootMappings.MeadowsTier) cap = LootMappings.PlainsTier;
         return maxTier <= cap ? maxTier : cap;
     }
 

@@ -104,14 +104,14 @@ namespace Pelsavex.EpicLootAdjustments
         /// </summary>
         private static readonly Dictionary<string, int> BiomeTiers = new Dictionary<string, int>(StringComparer.Ordinal)
         {
-            { "meadows", 1 },
-            { "blackforest", 2 }, { "forest", 2 },
-            { "swamp", 3 },
-            { "mountain", 4 }, { "ocean", 4 },
-            { "plains", 5 }, { "heath", 5 },
-            { "mistlands", 6 },
-            { "ashlands", 7 },
-            { "deepnorth", 8 }
+            { "meadows", LootMappings.MeadowsTier },
+            { "blackforest", LootMappings.BlackForestTier }, { "forest", LootMappings.BlackForestTier },
+            { "swamp", LootMappings.SwampTier },
+            { "mountain", LootMappings.MountainTier }, { "ocean", LootMappings.MountainTier },
+            { "plains", LootMappings.PlainsTier }, { "heath", LootMappings.PlainsTier },
+            { "mistlands", LootMappings.MistlandsTier },
+            { "ashlands", LootMappings.AshlandsTier },
+            { "deepnorth", LootMappings.DeepNorthTier }
         };
 
         private static readonly HashSet<string> WarnedBiomes = new HashSet<string>(StringComparer.Ordinal);
