@@ -273,10 +273,10 @@ namespace Pelsavex.EpicLootAdjustments
             // whose name passes IsSetEffect; for Player > SetAura_Fx > sfx, the walk stops at
             // SetAura_Fx.
             Transform current = sound.transform;
-            Transform playerRoot = null;
+            Transform setRoot = null;
             while (current != null)
             {
-                if (IsSetEffect(current.name)) { playerRoot = current; break; }
+                if (IsSetEffect(current.name)) { setRoot = current; break; }
                 current = current.parent;
             }
             // Both caches are emptied together once their combined size reaches the cap, before
@@ -286,10 +286,10 @@ namespace Pelsavex.EpicLootAdjustments
                 ZsfxRoots.Clear();
                 ZsfxIgnored.Clear();
             }
-            if (playerRoot != null)
+            if (setRoot != null)
             {
-                ZsfxRoots[id] = playerRoot;
-                Apply(playerRoot.gameObject, false);
+                ZsfxRoots[id] = setRoot;
+                Apply(setRoot.gameObject, false);
                 return;
             }
             ZsfxIgnored.Add(id);

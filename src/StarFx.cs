@@ -51,7 +51,7 @@ namespace Pelsavex.EpicLootAdjustments
 
         private static void Strip(GameObject root)
         {
-            ParticleBufferClearAndFill(root);
+            StopParticles(root);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace Pelsavex.EpicLootAdjustments
         /// </summary>
         private static readonly List<ParticleSystem> Particles = new List<ParticleSystem>();
 
-        private static void ParticleBufferClearAndFill(GameObject root)
+        private static void StopParticles(GameObject root)
         {
             Particles.Clear();
             // includeInactive is true, so particle systems under inactive children are stopped as
