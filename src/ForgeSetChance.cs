@@ -39,7 +39,7 @@ namespace Pelsavex.EpicLootAdjustments
             Enabled = config.Bind("Balance", "ForgeSetItemChanceEnabled", true,
                 "When true, enchanting at the forge uses Forge Set Item Chance for rolling a legendary set piece instead of Epic Loot's global Set Item Drop Chance.");
             ForgeChance = config.Bind("Balance", "Forge Set Item Chance", 0.25f,
-                "Chance (0–1) that a Legendary+ enchant at the forge becomes a set piece when one fits the item. Drops and identify scrolls still use JordanExample's Set Item Drop Chance.");
+                "Chance (0–1) that a Legendary+ enchant at the forge becomes a set piece when one fits the item. Drops and identify scrolls still use Epic Loot's Set Item Drop Chance.");
         }
 
         public static void TryPatch(Harmony harmony)
