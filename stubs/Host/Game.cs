@@ -229,15 +229,12 @@ public class EffectList
     }
 }
 
-public class StatusEffect : ScriptableObjectStandIn
+public class StatusEffect : ScriptableObject
 {
     public float m_ttl;
 }
 
 public class SE_Stats : StatusEffect { }
-
-/// <summary>Plain base for assets that are not scene objects.</summary>
-public class ScriptableObjectStandIn : Object { }
 
 public class Menu : MonoBehaviour
 {

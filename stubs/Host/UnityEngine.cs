@@ -117,6 +117,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
+    public class ScriptableObject : Object { }
+
     public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
